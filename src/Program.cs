@@ -1,0 +1,20 @@
+using System;
+using System.Windows.Forms;
+
+namespace SaaS.OfficialWebSite.Screenshot
+{
+    internal static class Program
+    {
+        /// <summary>
+        /// Windows Forms and the clipboard need a single-threaded apartment on the UI thread.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            DpiHelper.EnablePerMonitorV2();
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            System.Windows.Forms.Application.Run(new Form1());
+        }
+    }
+}
