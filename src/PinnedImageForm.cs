@@ -26,6 +26,8 @@ namespace SaaS.OfficialWebSite.Screenshot
         private Point _dragOffset;
         private bool _dragging;
         private bool _resizing;
+        private bool _resizeLeft;
+        private bool _resizeTop;
         private Cursor _resizeCursor;
 
         public PinnedImageForm(Bitmap image, Point? location = null)
@@ -149,13 +151,14 @@ namespace SaaS.OfficialWebSite.Screenshot
         }
 
         /// <summary>
-        /// The form owns both the context menu and the image given to the constructor.
+        /// The form owns the context menu, its font and the image given to the constructor.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
             if (disposing)
             {
                 _contextMenu?.Dispose();
+                _contextMenu?.Font.Dispose();
                 _image?.Dispose();
                 _pictureBox.Image = null;
             }
@@ -229,6 +232,10 @@ namespace SaaS.OfficialWebSite.Screenshot
                 // During a resize, _dragOffset holds the last pointer position in client
                 // coordinates, not a drag offset.
                 _dragOffset = e.Location;
+                // A left or top grab keeps the opposite edge in place, so moving away from the
+                // window grows it.
+                _resizeLeft = e.X <= ResizeBorder;
+                _resizeTop = e.Y <= ResizeBorder;
                 Capture = true;
             }
         }
@@ -280,6 +287,8 @@ namespace SaaS.OfficialWebSite.Screenshot
             const int minHeight = 100;
             var deltaX = currentMouse.X - _dragOffset.X;
             var deltaY = currentMouse.Y - _dragOffset.Y;
+            if (_resizeLeft) deltaX = -deltaX;
+            if (_resizeTop) deltaY = -deltaY;
             var aspectRatio = (double)_image.Width / _image.Height;
 
             var newWidth = Width;
@@ -310,27 +319,23 @@ namespace SaaS.OfficialWebSite.Screenshot
                 newHeight = Math.Max(minHeight, (int)(newWidth / aspectRatio));
             }
 
-            if (_resizeCursor == Cursors.SizeNWSE || _resizeCursor == Cursors.SizeNESW)
+            if (_resizeLeft)
             {
-                if (currentMouse.X < ResizeBorder * 2)
-                {
-                    newLeft = Location.X + Width - newWidth;
-                    newWidth = Width;
-                }
-                if (currentMouse.Y < ResizeBorder * 2)
-                {
-                    newTop = Location.Y + Height - newHeight;
-                    newHeight = Height;
-                }
+                newLeft = Location.X + Width - newWidth;
+            }
+            if (_resizeTop)
+            {
+                newTop = Location.Y + Height - newHeight;
             }
 
+            var shift = new Size(newLeft - Location.X, newTop - Location.Y);
             Size = new Size(newWidth, newHeight);
             Location = new Point(newLeft, newTop);
             // The picture box is resized so the BorderWidth frame stays visible on every side.
             _pictureBox.Size = new Size(ClientSize.Width - BorderWidth * 2, ClientSize.Height - BorderWidth * 2);
             // Moving the reference point makes each event apply only the movement since the
-            // previous one.
-            _dragOffset = currentMouse;
+            // previous one; it is kept in the moved window's client coordinates.
+            _dragOffset = currentMouse - shift;
         }
     }
 }

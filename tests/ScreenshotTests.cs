@@ -165,6 +165,18 @@ namespace SaaS.OfficialWebSite.Screenshot.Tests
             Raise(pin, "OnMouseMove", Mouse(MouseButtons.Left, 100, 50));
             Raise(pin, "OnMouseMove", Mouse(MouseButtons.Left, 300, 50));
             Assert.That(pin.Size, Is.EqualTo(new Size(104, 100)), "the resize ended");
+
+            // The left edge and the top left corner keep the opposite edges still as they grow.
+            var moved = Pin(new Bitmap(800, 200), new Point(300, 300));
+            Raise(moved, "OnMouseDown", Mouse(MouseButtons.Left, 0, 100));
+            Raise(moved, "OnMouseMove", Mouse(MouseButtons.Left, -50, 100));
+            Raise(moved, "OnMouseMove", Mouse(MouseButtons.Left, -50, 100));
+            Raise(moved, "OnMouseUp", Mouse(MouseButtons.Left, -50, 100));
+            Assert.That(moved.Bounds, Is.EqualTo(new Rectangle(200, 300, 904, 226)));
+            Raise(moved, "OnMouseDown", Mouse(MouseButtons.Left, 0, 0));
+            Raise(moved, "OnMouseMove", Mouse(MouseButtons.Left, -96, 0));
+            Raise(moved, "OnMouseMove", Mouse(MouseButtons.Left, -100, 24));
+            Assert.That(moved.Bounds, Is.EqualTo(new Rectangle(4, 251, 1100, 275)));
         }
 
         [Test]
