@@ -12,9 +12,9 @@ namespace SaaS.OfficialWebSite.Screenshot
         static void Main()
         {
             DpiHelper.EnablePerMonitorV2();
-            System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-            System.Windows.Forms.Application.Run(new Form1());
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new Form1());
         }
     }
 }
